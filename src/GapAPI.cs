@@ -10,8 +10,6 @@ using BepInEx;
 using BepInEx.Preloader.Core.Patching;
 using FishNet.Broadcast;
 using FishNet.Managing;
-using FishNet.Object;
-using FishNet.Serializing;
 using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;
