@@ -21,7 +21,7 @@ namespace BepInEx
     [Conditional("CodeGeneration")]
     internal sealed class BepInAutoPluginAttribute : Attribute
     {
-        public BepInAutoPluginAttribute(string? id = null!, string? name = null!, string? version = null!)
+        public BepInAutoPluginAttribute(string? id = null, string? name = null, string? version = null)
         {
         }
     }
@@ -33,7 +33,7 @@ namespace BepInEx.Preloader.Core.Patching
     [Conditional("CodeGeneration")]
     internal sealed class PatcherAutoPluginAttribute : Attribute
     {
-        public PatcherAutoPluginAttribute(string? id = null!, string? name = null!, string? version = null!)
+        public PatcherAutoPluginAttribute(string? id = null, string? name = null, string? version = null)
         {
         }
     }
